@@ -18,7 +18,7 @@ namespace Lordalix
 			Prtg prtg;
 
 			// Create configuration object
-			Config Config = Config.Instance;
+			Config.Config Config = Lordalix.Config.Config.Instance;
 
 			// Add items to configuration object
 			Config.Items.Add(new ConfigItem(

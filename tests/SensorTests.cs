@@ -39,6 +39,12 @@ public class SensorTests : IDisposable
 
 	static string[] Values(XElement prtg) => prtg.Descendants("value").Select(value => value.Value).ToArray();
 
+	static string Error(XElement prtg)
+	{
+		Assert.Equal("1", (string)prtg.Element("error"));
+		return (string)prtg.Element("text");
+	}
+
 	[Fact]
 	public void ReportsVolumeWithSnapshotsAndLogsTheRun()
 	{
@@ -56,5 +62,55 @@ public class SensorTests : IDisposable
 		XElement prtg = Sensor(Login(port) + "-uuid=uuid-2");
 		Assert.Equal("restricted", (string)prtg.Element("text"));
 		Assert.Equal(new[] { "100", "900", "90", "0", "900", "90", "0", "0", "0", "0", "0" }, Values(prtg));
+	}
+
+	[Theory]
+	[InlineData("-host=h -user=u -password=p -sensorid=1", "Missing argument -uuid (Volume UUID)")]
+	[InlineData("-host=h -port=x", "Argument -port (The port of the server) must be an integer from 1 to 65535")]
+	[InlineData("-host=h -port=65536", "Argument -port (The port of the server) must be an integer from 1 to 65535")]
+	[InlineData("-host=h -colour=red", "Unknown argument -colour=red")]
+	public void ReportsArgumentErrors(string args, string text)
+	{
+		Assert.Equal(text, Error(Sensor(args)));
+	}
+
+	[Fact]
+	public void ReportsBadLogin()
+	{
+		Assert.Equal("Bad login/password ", Error(Sensor(Login(port) + "-password=wrong")));
+	}
+
+	[Fact]
+	public void ReportsApiFailure()
+	{
+		string file = Path.GetTempFileName();
+		File.WriteAllText(file, "<filer user='admin' password='secret'/>");
+		int otherPort = FreePort();
+		Process empty = StartFiler(file, otherPort);
+		Assert.Equal("API failed", Error(Sensor(Login(otherPort))));
+		empty.Kill();
+	}
+
+	[Fact]
+	public void ReportsProtocolErrorWhereNothingListens()
+	{
+		Assert.Equal("Protocol Error", Error(Sensor(Login(FreePort()))));
+	}
+
+	[Fact]
+	public void ReportsTimeoutWhenClusterNeverAnswers()
+	{
+		TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+		silent.Start();
+		Assert.StartsWith("Timeout", Error(Sensor(Login(((IPEndPoint)silent.LocalEndpoint).Port) + "-timeout=1")));
+		silent.Stop();
+	}
+
+	[Fact]
+	public void ReportsUnknownVolumeAndLogsTheReason()
+	{
+		string log = Path.GetTempFileName();
+		Assert.Equal("Error", Error(Sensor(Login(port) + "-uuid=nope -debug=" + log)));
+		Assert.Contains("ERROR Error Exception: No volume with UUID nope", File.ReadAllText(log));
 	}
 }

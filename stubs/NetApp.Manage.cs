@@ -34,7 +34,6 @@ namespace NetApp.Manage
 		public List<NaElement> GetChildren() => element.Elements().Select(child => new NaElement(child)).ToList();
 
 		public string GetContent() => element.Value;
-
 	}
 
 	public class NaServer

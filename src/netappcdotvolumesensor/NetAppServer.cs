@@ -51,9 +51,10 @@ namespace NetAppOntapAPI
 		static Dictionary<string, string> Leaves(NaElement element, Dictionary<string, string> leaves = null)
 		{
 			leaves ??= new Dictionary<string, string>();
-			if (element.GetChildren().Count == 0)
+			List<NaElement> children = element.GetChildren();
+			if (children.Count == 0)
 				leaves[element.Name] = element.GetContent();
-			element.GetChildren().ForEach(child => Leaves(child, leaves));
+			children.ForEach(child => Leaves(child, leaves));
 			return leaves;
 		}
 

@@ -52,7 +52,7 @@ public class SensorTests : IDisposable
 		XElement prtg = Sensor(Login(port) + "-debug=" + log);
 		long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 		Assert.Equal("online", (string)prtg.Element("text"));
-		Assert.Equal(new[] { "805306368", "75", "70", "64424509440", "60", "5368709120", "64000000000", "60", ((now - 1767225600) / 86400).ToString(), ((now - 1796083200) / 86400).ToString(), "4194304", "2", "50" }, Values(prtg));
+		Assert.Equal(new[] { "3221225472", "75", "70", "64424509440", "60", "5368709120", "64000000000", "60", ((now - 1767225600) / 86400).ToString(), ((now - 1796083200) / 86400).ToString(), "4194304", "2", "50" }, Values(prtg));
 		Assert.Matches("DEBUG Server: 127.0.0.1:\\d+ over HTTP\n.*Invoke system-get-version\n.*Invoke system-get-ontapi-version\n.*Ontapi: 1.180\n.*Invoke volume-get-iter\n.*Invoke snapshot-get-iter\n$", File.ReadAllText(log));
 	}
 

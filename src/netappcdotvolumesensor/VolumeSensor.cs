@@ -118,8 +118,8 @@ namespace Lordalix
                 //Start PRTG Output sensor data
                 prtg = new Prtg("OK");
 
-                int over_reserve = Utils.Convert<int>(result["overwrite-reserve"], "overwrite-reserve");
-                int over_reserve_used = Utils.Convert<int>(result["overwrite-reserve-used"], "overwrite-reserve-used");
+                long over_reserve = Utils.Convert<long>(result["overwrite-reserve"], "overwrite-reserve");
+                long over_reserve_used = Utils.Convert<long>(result["overwrite-reserve-used"], "overwrite-reserve-used");
                 int over_reserve_free_prc = 0;
 
                 if (over_reserve_used != 0)

@@ -142,8 +142,8 @@ namespace Lordalix
                 string state = result["state"];
                 prtg.Text = state;
 
-                int syapshot_reserve_used = Utils.Convert<int>(result["percentage-snapshot-reserve-used"], "percentage-snapshot-reserve-used");
-                prtg.Results.Add(new Result("Snapshot reserve free %", (100 - syapshot_reserve_used))
+                int snapshot_reserve_used = Utils.Convert<int>(result["percentage-snapshot-reserve-used"], "percentage-snapshot-reserve-used");
+                prtg.Results.Add(new Result("Snapshot reserve free %", (100 - snapshot_reserve_used))
                         {
                             Unit = UnitType.Percent,
                             DecimalMode = DecimalModeType.One

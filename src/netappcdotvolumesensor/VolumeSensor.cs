@@ -124,7 +124,7 @@ namespace Lordalix
 
                 if (over_reserve_used != 0)
                 {
-                    over_reserve_free_prc = (int)((long)(over_reserve - over_reserve_used) * 100 / over_reserve);
+                    over_reserve_free_prc = (int)((over_reserve - over_reserve_used) * 100 / over_reserve);
                     prtg.Results.Add(new Result("Overwrite reserve free", (over_reserve - over_reserve_used))
                     {
                         Unit = UnitType.BytesDisk,
@@ -139,8 +139,7 @@ namespace Lordalix
                 
                 }
 
-                string state = result["state"];
-                prtg.Text = state;
+                prtg.Text = result["state"];
 
                 int snapshot_reserve_used = Utils.Convert<int>(result["percentage-snapshot-reserve-used"], "percentage-snapshot-reserve-used");
                 prtg.Results.Add(new Result("Snapshot reserve free %", (100 - snapshot_reserve_used))

@@ -165,7 +165,7 @@ namespace Lordalix
                 });
 
                 // size_available_for_snapshots
-                ulong size_snapshots = NetAppUtils.Utils.Convert<ulong>(result["size-available-for-snapshots"], "link_up_to_downs");
+                ulong size_snapshots = NetAppUtils.Utils.Convert<ulong>(result["size-available-for-snapshots"], "size-available-for-snapshots");
                 prtg.Results.Add(new Result("Size free for snapshots", (float)size_snapshots)
                 {
                     Unit = UnitType.BytesDisk,
